@@ -393,7 +393,7 @@ namespace BrireVia
         {
             try
             {
-                string url = "https://mail-relay-qa.example/emails/send";
+                string url = System.Configuration.ConfigurationManager.AppSettings["RelayUrl"];
                 if(!Uri.TryCreate(url, UriKind.Absolute, out Uri domain))
                 {
                     return null;

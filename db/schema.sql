@@ -1,0 +1,117 @@
+-- Tables and columns that the program's SQL reads and writes (MariaDB).
+CREATE TABLE IF NOT EXISTS tblMillennium (
+  Module1 INT NOT NULL DEFAULT 0,
+  Module2 INT NOT NULL DEFAULT 0,
+  lngIdentifier INT NULL
+);
+
+CREATE TABLE IF NOT EXISTS tblOptions (
+  strLogFilePath VARCHAR(255) NULL,
+  intEmailFrequency INT NOT NULL DEFAULT 0,
+  intSendEmailBuffer INT NOT NULL DEFAULT 0,
+  intSendAgingDays INT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS tblPreferences (
+  sMeterNoticeURL VARCHAR(255) NULL
+);
+
+CREATE TABLE IF NOT EXISTS tblPreferencesEmail (
+  MDSubject VARCHAR(255) NULL,
+  MDBodyEnd TEXT NULL,
+  MDAutoMsg TEXT NULL,
+  MDBody TEXT NULL,
+  ysnShowCPURL BOOLEAN NOT NULL DEFAULT 0,
+  ysnIncludeNewMeterReadings BOOLEAN NOT NULL DEFAULT 0,
+  lngEmailTemplateID INT NOT NULL DEFAULT 1,
+  strReplyAddress VARCHAR(255) NULL,
+  intInternalSendingType INT NOT NULL DEFAULT 0,
+  sInternalEmail VARCHAR(255) NOT NULL DEFAULT '',
+  lngEmailApp INT NOT NULL DEFAULT 3
+);
+
+CREATE TABLE IF NOT EXISTS tblPreferencesPaging (
+  SMTPHost VARCHAR(255) NULL,
+  SMTPPort INT NOT NULL DEFAULT 25,
+  SMTPTimeout INT NOT NULL DEFAULT 100,
+  SMTPAuthenticate BOOLEAN NOT NULL DEFAULT 0,
+  SMTPSenderAddress VARCHAR(255) NULL,
+  SMTPSenderName VARCHAR(255) NULL,
+  SMTPUserName VARCHAR(255) NULL,
+  SMTPpassword VARCHAR(255) NULL,
+  ysnSSL BOOLEAN NOT NULL DEFAULT 0,
+  SMTPDelay INT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS tblSecurityUserSettings (
+  sUserName VARCHAR(50) NOT NULL PRIMARY KEY,
+  sUserEmail VARCHAR(255) NULL
+);
+
+CREATE TABLE IF NOT EXISTS tblCustomers (
+  CustomerID VARCHAR(50) NOT NULL PRIMARY KEY,
+  CompanyName VARCHAR(255) NULL,
+  EMail VARCHAR(255) NULL,
+  ysnWebActive BOOLEAN NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS tblMCMN (
+  lngMCMNID INT NOT NULL PRIMARY KEY,
+  strModelClass VARCHAR(100) NULL,
+  strModelNumber VARCHAR(100) NULL
+);
+
+CREATE TABLE IF NOT EXISTS tblServiceEquipment (
+  lngSEID INT NOT NULL PRIMARY KEY,
+  strCustomerID VARCHAR(50) NOT NULL,
+  lngMCMNID INT NOT NULL,
+  strSerialNumber VARCHAR(100) NULL,
+  strUnitID VARCHAR(100) NULL,
+  strLocation VARCHAR(255) NULL,
+  strIPAddress VARCHAR(50) NULL,
+  strDescription VARCHAR(255) NULL,
+  strSEEmail VARCHAR(255) NULL
+);
+
+CREATE TABLE IF NOT EXISTS tblServiceEquipmentMeter (
+  lngSEMID INT NOT NULL PRIMARY KEY,
+  lngSEID INT NOT NULL,
+  strMeterName VARCHAR(100) NULL,
+  strMeterLocation VARCHAR(100) NULL
+);
+
+CREATE TABLE IF NOT EXISTS tblServiceEquipmentMeterReading (
+  lngSEMID INT NOT NULL,
+  dtmReadingDate DATETIME NULL,
+  lngMeterReading INT NULL
+);
+
+CREATE TABLE IF NOT EXISTS tblServiceEquipmentContract (
+  lngSECID INT NOT NULL PRIMARY KEY,
+  strCustomerID VARCHAR(50) NOT NULL,
+  dtmStartDate DATETIME NULL,
+  dtmEndDate DATETIME NULL,
+  ysnActive BOOLEAN NOT NULL DEFAULT 1,
+  ysnCancelled BOOLEAN NOT NULL DEFAULT 0,
+  ysnEmailAuto BOOLEAN NOT NULL DEFAULT 0,
+  strEmailStatus VARCHAR(100) NULL
+);
+
+CREATE TABLE IF NOT EXISTS tblServiceEquipmentContractMeter (
+  lngSECMID INT NOT NULL PRIMARY KEY,
+  lngSECID INT NOT NULL,
+  lngSEMID INT NOT NULL,
+  lngStartMeterReading INT NULL
+);
+
+CREATE TABLE IF NOT EXISTS tblServiceEquipmentContractMeterLBMR (
+  lngSECMID INT NOT NULL,
+  dtmReadingDate DATETIME NULL,
+  lngMeterReading INT NULL
+);
+
+CREATE TABLE IF NOT EXISTS tblServiceEquipmentContractMeterBilling (
+  lngSECID INT NOT NULL,
+  dtmBillDate DATETIME NULL,
+  dtmDateofBill DATETIME NULL
+);
