@@ -6,7 +6,7 @@ set -e
 root=$(cd "$(dirname "$0")/.." && pwd)
 export MD_DB=${MD_DB:-meterdue} MD_USER=${MD_USER:-meterdue} MD_PASSWORD=${MD_PASSWORD:-meterdue-pw}
 export MD_VAR=${MD_VAR:-/tmp/meterdue}
-mkdir -p "$MD_VAR/Maildir" "$MD_VAR/log"
+mkdir -p "$MD_VAR/Maildir/tmp" "$MD_VAR/Maildir/new" "$MD_VAR/Maildir/cur" "$MD_VAR/log"
 
 missing=""
 for pair in mono:mono-complete mariadbd:mariadb-server xvfb-run:xvfb xauth:xauth openssl:openssl; do
