@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using MySqlConnector;
 using Xunit;
 
@@ -91,10 +92,11 @@ namespace BrireVia.Tests
             Exec("INSERT INTO tblServiceEquipmentMeter VALUES (@p0, @p1, 'Black', 'Panel')", id * 10, id);
         }
 
-        protected void WriteConnectionFiles(string folder, string cipher)
+        /// <summary>msclient.xml in the install folder; ms.xml in the test's data folder.</summary>
+        protected void WriteConnectionFiles(string installFolder, string cipher)
         {
-            File.WriteAllText(Path.Combine(folder, "msclient.xml"), string.Format("<settings><config><database>{0}</database><server>127.0.0.1</server><path>{1}/data/ms.mdf</path></config></settings>", TestDb, folder));
-            File.WriteAllText(Path.Combine(folder, "data", "ms.xml"), string.Format("<settings><connectionString><user>{0}</user><password>{1}</password></connectionString></settings>", User, cipher));
+            File.WriteAllText(Path.Combine(installFolder, "msclient.xml"), string.Format("<settings><config><database>{0}</database><server>127.0.0.1</server><path>{1}/data/ms.mdf</path></config></settings>", TestDb, Folder));
+            File.WriteAllText(Path.Combine(Folder, "data", "ms.xml"), string.Format("<settings><connectionString><user>{0}</user><password>{1}</password></connectionString></settings>", User, cipher));
         }
 
         /// <summary>The form of the stored password that MS_Encrypt.Decrypt reads back.</summary>
@@ -116,10 +118,11 @@ namespace BrireVia.Tests
             MeterDueDatabase.ProcessContracts();
         }
 
-        /// <summary>The delivered messages, as raw text.</summary>
+        /// <summary>The delivered messages, oldest first, line ends as \\n, quoted-printable text decoded.</summary>
         protected static List<string> Mails()
         {
-            return Directory.GetFiles(MailDir).Select(File.ReadAllText).ToList();
+            return Directory.GetFiles(MailDir).OrderBy(File.GetLastWriteTimeUtc).Select(file =>
+                Regex.Replace(Regex.Replace(File.ReadAllText(file).Replace("\r\n", "\n"), "=\n", ""), "=([0-9A-F]{2})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString())).ToList();
         }
 
         protected string Log()
