@@ -74,6 +74,7 @@ namespace BrireVia.Tests
             Assert.Contains("Serial Number: SN-10\tMeter Name: Black\tNew Reading: <Enter New Reading Here>", mail);
             Assert.Contains("Thank you.\n\nThis is an automated message.", mail);
             Assert.Equal("Emailed on " + Today.ToShortDateString(), EmailStatus(1));
+            Assert.DoesNotContain("Error", Log());
             Assert.Equal(new[] { 1, 1, 0, 0, 0, 0, 0 }, new[] { Program.lTotalEntries, Program.iTotalEmailsSent, Program.iTotalSECReadingGood,
                 Program.iTotalSECExpired, Program.iTotalSECNotAuto, Program.iTotalSECFrequency, Program.iTotalMeterOutCallBufer });
         }
