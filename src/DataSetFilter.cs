@@ -26,8 +26,11 @@ namespace BrireVia
         /// </summary>
         public abstract class FilterDataTable<TRow> : DataTable where TRow : DataRow
         {
-            protected FilterDataTable(string tableName, params object[] columns) : base(tableName)
+            private readonly Func<DataRowBuilder, TRow> createRow;
+
+            protected FilterDataTable(string tableName, Func<DataRowBuilder, TRow> createRow, params object[] columns) : base(tableName)
             {
+                this.createRow = createRow;
                 for (int i = 0; i < columns.Length; i += 2)
                 {
                     Columns.Add((string)columns[i], (Type)columns[i + 1]);
@@ -53,11 +56,16 @@ namespace BrireVia
             {
                 return typeof(TRow);
             }
+
+            protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
+            {
+                return createRow(builder);
+            }
         }
 
         public class PreferencesDataTable : FilterDataTable<PreferencesRow>
         {
-            public PreferencesDataTable() : base("Preferences",
+            public PreferencesDataTable() : base("Preferences", builder => new PreferencesRow(builder),
                 "Subject", typeof(string), "BodyEnd", typeof(string), "AutoMsg", typeof(string), "Body", typeof(string),
                 "ShowCPURL", typeof(bool), "IncNewMeterReadings", typeof(bool), "EmailTemplateID", typeof(int),
                 "ReplyAddress", typeof(string), "intInternalSendingType", typeof(int), "sInternalEmail", typeof(string),
@@ -77,16 +85,11 @@ namespace BrireVia
             {
                 Rows.Add(row);
             }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
-            {
-                return new PreferencesRow(builder);
-            }
         }
 
         public class ContractsDataTable : FilterDataTable<ContractsRow>
         {
-            public ContractsDataTable() : base("Contracts",
+            public ContractsDataTable() : base("Contracts", builder => new ContractsRow(builder),
                 "SECID", typeof(int), "CustomerID", typeof(string), "SECEndDate", typeof(DateTime), "NMBD", typeof(DateTime),
                 "EmailAuto", typeof(bool), "WebActive", typeof(bool), "CurrentUser", typeof(string))
             {
@@ -101,16 +104,11 @@ namespace BrireVia
             {
                 Rows.Add(row);
             }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
-            {
-                return new ContractsRow(builder);
-            }
         }
 
         public class DetailsDataTable : FilterDataTable<DetailsRow>
         {
-            public DetailsDataTable() : base("Details",
+            public DetailsDataTable() : base("Details", builder => new DetailsRow(builder),
                 "SECMID", typeof(int), "SEMID", typeof(int), "SEID", typeof(int), "MeterLocation", typeof(string),
                 "MeterName", typeof(string), "SN", typeof(string), "UnitID", typeof(string), "CustomerID", typeof(string),
                 "Location", typeof(string), "IPAddress", typeof(string), "Email", typeof(string), "Description", typeof(string),
@@ -132,11 +130,6 @@ namespace BrireVia
             public void AddDetailsRow(DetailsRow row)
             {
                 Rows.Add(row);
-            }
-
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
-            {
-                return new DetailsRow(builder);
             }
         }
 
