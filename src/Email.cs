@@ -43,7 +43,7 @@ namespace BrireVia
                     SmtpServer.Port = Program.FilterDataSet.Preferences[0].Port;
                     SmtpServer.Credentials = new NetworkCredential(Program.FilterDataSet.Preferences[0].UserName, Program.FilterDataSet.Preferences[0].Password);
                     SmtpServer.EnableSsl = Program.FilterDataSet.Preferences[0].SSL;
-                    MailMessage mail = new MailMessage();
+                    using MailMessage mail = new MailMessage();
                     MailAddress from = new MailAddress(Program.FilterDataSet.Preferences[0].SenderAddress.Trim(), Program.FilterDataSet.Preferences[0].SenderName.Trim());
                     mail.Subject = subject;
                     mail.SubjectEncoding = System.Text.Encoding.UTF8;
@@ -96,12 +96,14 @@ namespace BrireVia
                             {
                                 sCurrentUserEmail = sCurrentUserEmail.Replace(" ", "");
                                 sCurrentUserEmail = sCurrentUserEmail.Replace(",", ";");
-                                // Only an exact match with a To address suppresses the CC. A
-                                // stored value that holds several addresses is added as one CC
-                                // entry.
-                                if (!mail.To.Any(t => t.Address == sCurrentUserEmail))
+                                // Each address of the stored value is a CC of its own, unless it
+                                // is already a To address.
+                                foreach (string userEmail in sCurrentUserEmail.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                                 {
-                                    mail.CC.Add(sCurrentUserEmail);
+                                    if (!mail.To.Any(t => t.Address == userEmail))
+                                    {
+                                        mail.CC.Add(userEmail);
+                                    }
                                 }
                             }
                         }
@@ -386,8 +388,8 @@ namespace BrireVia
         }
 
         /// <summary>
-        /// Posts the JSON to the relay. Any failure, including a bad URL, returns null rather than
-        /// throwing.
+        /// Posts the JSON to the relay. A bad URL returns null; a failed post throws to the caller,
+        /// which logs its cause.
         /// </summary>
         private static async Task<HttpResponseMessage> GetClientResponse(string data = "")
         {
@@ -416,7 +418,7 @@ namespace BrireVia
                 }
             }catch(Exception)
             {
-                return null;
+                throw;
             }                       
         }
 
@@ -516,15 +518,18 @@ namespace BrireVia
                             sCurrentUserEmail = sCurrentUserEmail.Replace(" ", "");
                             sCurrentUserEmail = sCurrentUserEmail.Replace(",", ";");
 
-                            if (!tos.Any(t => t.Email == sCurrentUserEmail))
+                            foreach (string userEmail in sCurrentUserEmail.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                             {
-                                EmailAddress2 cc = new EmailAddress2()
+                                if (!tos.Any(t => t.Email == userEmail))
                                 {
-                                    Email = sCurrentUserEmail
-                                };
-                                if (email.CCs == null)
-                                    email.CCs = new List<EmailAddress2>();
-                                email.CCs.Add(cc);
+                                    EmailAddress2 cc = new EmailAddress2()
+                                    {
+                                        Email = userEmail
+                                    };
+                                    if (email.CCs == null)
+                                        email.CCs = new List<EmailAddress2>();
+                                    email.CCs.Add(cc);
+                                }
                             }
                         }
                     }
@@ -553,8 +558,8 @@ namespace BrireVia
                 {
                     Program.WriteToFile("Sending email...");
                     var response = await GetClientResponse(Newtonsoft.Json.JsonConvert.SerializeObject(email));
-                    // A null response from GetClientResponse throws here. The catch below logs it
-                    // as a failed send.
+                    // A null response (bad URL) from GetClientResponse throws here. The catch below
+                    // logs it as a failed send.
                     if (response.IsSuccessStatusCode)
                     {
                         bReturn = true;

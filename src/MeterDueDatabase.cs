@@ -172,9 +172,9 @@ namespace BrireVia {
             }
 
             catch (Exception e) {
-                // If getDataReader threw before the first assignment, rs is still null here, and
-                // this line throws out of the catch.
-                rs.Close();
+                // If getDataReader threw before the first assignment, rs is still null here.
+                if (rs != null)
+                    rs.Close();
                 cmd.Dispose();
                 Program.WriteToFile(string.Format("db.SetEmailPreferences \r\n Error = {0}", e.ToString()));
             }
@@ -247,7 +247,7 @@ namespace BrireVia {
                 bool bHasContractData = false;
                 string strSQL = "";
 
-                OleDbConnection dbConn = new OleDbConnection(ConnectionString);
+                using OleDbConnection dbConn = new OleDbConnection(ConnectionString);
                 dbConn.Open();
 
                 SetEmailPreferences(dbConn);
@@ -353,9 +353,9 @@ namespace BrireVia {
                         string sIfClause = "";
 
                         #region Pull meter info for this contract
-                        // The equipment's own address wins over the customer address. It is not
-                        // null-checked, so an empty string is still chosen.
-                        sIfClause = "CASE WHEN tblServiceEquipment.strSEEmail IS NOT NULL THEN tblServiceEquipment.strSEEmail ELSE tblCustomers.EMail END ";
+                        // The equipment's own address wins over the customer address, unless it
+                        // is null or empty.
+                        sIfClause = "CASE WHEN tblServiceEquipment.strSEEmail IS NOT NULL AND tblServiceEquipment.strSEEmail <> '' THEN tblServiceEquipment.strSEEmail ELSE tblCustomers.EMail END ";
 
                         strSQL = string.Format("SELECT " +
                                                                 "tblServiceEquipmentContractMeter.lngSECMID, " +
@@ -552,14 +552,14 @@ namespace BrireVia {
 
                         // Details holds the meters of only one contract at a time. If this Clear
                         // is skipped, the next contract's counts and e-mails would include these
-                        // rows. An exception earlier in the iteration bypasses it, so leftover
-                        // rows carry into the next contract.
+                        // rows, so the catch below clears it too.
                         Program.FilterDataSet.Details.Clear();
                         Program.WriteToFile("");
 
                     }
 
                     catch (Exception e) {
+                        Program.FilterDataSet.Details.Clear();
                         Program.WriteToFile(string.Format("db.ProcessContracts{0}\r\n", e.Message));
                     }
                 }
@@ -687,9 +687,8 @@ namespace BrireVia {
 
                     string sLastBilledMeterReading;
 
-                    // An int never formats to an empty string, so this always takes the second
-                    // branch.
-                    sLastBilledMeterReading = string.IsNullOrEmpty(foundRows[i].Field<int>("LastBilledReading").ToString()) ? "Last Billed Meter Reading: none" : string.Format("Last Billed Meter Reading: {0} on {1}", foundRows[i].Field<int>("LastBilledReading"), foundRows[i].Field<DateTime>("LastBilledDate").ToShortDateString());
+                    // A meter with no billed reading found has no last billed date.
+                    sLastBilledMeterReading = !foundRows[i].Field<DateTime?>("LastBilledDate").HasValue ? "Last Billed Meter Reading: none" : string.Format("Last Billed Meter Reading: {0} on {1}", foundRows[i].Field<int>("LastBilledReading"), foundRows[i].Field<DateTime>("LastBilledDate").ToShortDateString());
                             
                     strTemp += string.Format("Meter Name: {0}\tMeter Location: {1} \t {2}{3}", foundRows[i].Field<string>("MeterName"), foundRows[i].Field<string>("MeterLocation"), sLastBilledMeterReading, Environment.NewLine);
 
@@ -898,6 +897,10 @@ namespace BrireVia {
             }
 
             catch (Exception e) {
+                // The reader is closed so that later commands on the shared connection still run.
+                if (rs != null)
+                    rs.Close();
+                cmd.Dispose();
                 Program.WriteToFile(string.Format("db.GetReadings \r\n Error = {0}", e.ToString()));
                 return false;
             }

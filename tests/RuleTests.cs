@@ -108,17 +108,49 @@ namespace BrireVia.Tests
             Assert.Contains("Email cc to desk@service.example", Log());
         }
 
-        [Fact]
-        public void LoggedUserCopy_GoesToUsersAddress()
+        // The user's stored value may hold several addresses, separated by commas.
+        [Theory]
+        [InlineData(3)]
+        [InlineData(1)]
+        public void LoggedUserCopy_GoesToEachOfUsersAddresses(int emailApp)
         {
-            Exec("UPDATE tblPreferencesEmail SET intInternalSendingType = 2");
-            Exec("INSERT INTO tblSecurityUserSettings VALUES ('jdoe', 'jdoe@service.example')");
+            Exec("UPDATE tblPreferencesEmail SET lngEmailApp = @p0, intInternalSendingType = 2", emailApp);
+            Exec("INSERT INTO tblSecurityUserSettings VALUES ('jdoe', 'jdoe@service.example, lead@service.example')");
             MeterDueDatabase.BuildSECList_FromQuery();
             Program.FilterDataSet.Contracts[0]["CurrentUser"] = "jdoe";
 
             MeterDueDatabase.ProcessContracts();
 
-            Assert.Contains("X-RcptTo: meters@acme.example, jdoe@service.example\n", Mails().Single());
+            Assert.Contains("X-RcptTo: meters@acme.example, jdoe@service.example, lead@service.example\n", Mails().Single());
+        }
+
+        [Fact]
+        public void EmptyEquipmentEmail_FallsBackToCustomerAddress()
+        {
+            Exec("UPDATE tblServiceEquipment SET strSEEmail = ''");
+
+            RunAutomated();
+
+            Assert.Contains("To: office@acme.example", Mails().Single());
+            Assert.Equal("Emailed on " + Today.ToShortDateString(), EmailStatus(1));
+        }
+
+        // A contract whose stamp fails leaves none of its meters to the next contract.
+        [Fact]
+        public void FailedStamp_DoesNotCarryMetersToNextContract()
+        {
+            Exec("INSERT INTO tblServiceEquipmentContract VALUES (2, 'C100', @p0, @p1, 1, 0, 1, NULL)", Today.AddDays(-365), Today.AddDays(365));
+            AddEquipment(20, "branch@acme.example");
+            Exec("INSERT INTO tblServiceEquipmentContractMeter VALUES (1001, 2, 200, 100)");
+            Exec("INSERT INTO tblServiceEquipmentContractMeterBilling VALUES (2, @p0, NULL)", Today.AddDays(2));
+            Exec("ALTER TABLE tblServiceEquipmentContract MODIFY strEmailStatus VARCHAR(5)");
+
+            RunAutomated();
+
+            var mails = Mails();
+            Assert.Equal(2, mails.Count);
+            Assert.Contains("To: branch@acme.example", mails[1]);
+            Assert.DoesNotContain("SN-10", mails[1]);
         }
 
         [Fact]
