@@ -147,7 +147,6 @@ namespace BrireVia
                     // other connection the process opens later.
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
                     SmtpServer.Send(mail);
-                    mail.Dispose();
 
                     //wait for the configured delay
                     int iTime = Program.FilterDataSet.Preferences[0].SMTPDelay;
