@@ -4,6 +4,7 @@ using System.Data.OleDb;
 using System.Xml;
 using System.Data;
 using System.IO;
+using Melmeza.MiracleService.Database;
 
 namespace BrireVia {
     class MeterDueDatabase {
@@ -254,7 +255,7 @@ namespace BrireVia {
 
                 string sEmailingType;
                 // Application 3 sends over SMTP. Every other value uses SendGrid.
-                sEmailingType = (Program.FilterDataSet.Preferences[0].lngEmailApp == 3) ? "SMTP" : "SendGrid";
+                sEmailingType = (Program.FilterDataSet.Preferences[0].lngEmailApp == (int)EmailApplication.GmailSMTP_SSL) ? "SMTP" : "SendGrid";
 
                 Program.WriteToFile(string.Format("Sending via {0}", sEmailingType));
                 Console.WriteLine(string.Format("Sending via {0}", sEmailingType));
@@ -768,7 +769,7 @@ namespace BrireVia {
 
                 foreach (DataRow dr in foundRows) {
 
-                    if (emailTemplateId == 2) {
+                    if (emailTemplateId == (int)EmailTemplateTypes.MeterDueNotification) {
                         custVal = foundRows[i].Field<string>("CustomerID");
                     } else {
                         custVal = foundRows[i].Field<string>("CompanyName");
