@@ -65,7 +65,6 @@ namespace BrireVia
                         // in the internal CC setting.
                         string internalEmail = Program.FilterDataSet.Preferences[0].sInternalEmail.Replace(" ", "");
                         internalEmail = internalEmail.Replace(",", ";");
-                        List<EmailAddress> ccs = new List<EmailAddress> { };
                         if (!string.IsNullOrEmpty(internalEmail))
                         {
                             string[] ccEmails = internalEmail.Split(';');

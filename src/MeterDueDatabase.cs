@@ -62,7 +62,7 @@ namespace BrireVia {
 
 
                             if (rd.HasRows) {
-                                ret = Convert.ToString(rd.GetValue(0).ToString());
+                                ret = rd.GetValue(0).ToString();
                             }
                             rd.Close();
                             rd.Dispose();
@@ -277,20 +277,20 @@ namespace BrireVia {
 
                     try {
 
-                        int intSECID = Convert.ToInt32(Program.FilterDataSet.Contracts[i].SECID);
+                        int intSECID = Program.FilterDataSet.Contracts[i].SECID;
                         string strCurrentUser = "";
                         string strCustomerID = Program.FilterDataSet.Contracts[i].CustomerID.ToString();
-                        DateTime dtmSECEndDate = Convert.ToDateTime(Program.FilterDataSet.Contracts[i].SECEndDate);
-                        DateTime dtmNMBD = Convert.ToDateTime(Program.FilterDataSet.Contracts[i].NMBD);
+                        DateTime dtmSECEndDate = Program.FilterDataSet.Contracts[i].SECEndDate;
+                        DateTime dtmNMBD = Program.FilterDataSet.Contracts[i].NMBD;
 
-                        int iCallBufferDays = Convert.ToInt32(Program.FilterDataSet.Preferences[0].SendEmailBuffer);
-                        int iFrequency = Convert.ToInt32(Program.FilterDataSet.Preferences[0].EmailFrequency);
+                        int iCallBufferDays = Program.FilterDataSet.Preferences[0].SendEmailBuffer;
+                        int iFrequency = Program.FilterDataSet.Preferences[0].EmailFrequency;
 
                         DateTime dtmConvertedCBD_Before = dtmNMBD.AddDays(-iCallBufferDays);
                         DateTime dtmConvertedCBD_After = dtmNMBD.AddDays(iCallBufferDays);
 
                         if (Program.FilterDataSet.Contracts[i].CurrentUser != null) {
-                            strCurrentUser = Program.FilterDataSet.Contracts[i].CurrentUser.ToString();
+                            strCurrentUser = Program.FilterDataSet.Contracts[i].CurrentUser;
                         }
                                
                         Program.WriteToFile(string.Format("Current User: {0}", strCurrentUser));
@@ -306,7 +306,7 @@ namespace BrireVia {
 
 
 
-                        Program.WriteToFile(string.Format("Checking contract end date with default email send buffer of {0} days", Program.FilterDataSet.Preferences[0].SendEmailBuffer.ToString()));
+                        Program.WriteToFile(string.Format("Checking contract end date with default email send buffer of {0} days", Program.FilterDataSet.Preferences[0].SendEmailBuffer));
 
                         // The contract is skipped once its end date plus the buffer has passed.
                         // For example, an end date of the 1st with a 10-day buffer still sends
@@ -321,7 +321,7 @@ namespace BrireVia {
                         // types send regardless.
                         if (Program.iEmailingType == 0) {
                             Program.WriteToFile("Checking if auto email is turned on (for automated run only)");
-                            if (Convert.ToBoolean(Program.FilterDataSet.Contracts[i].EmailAuto) == false) {
+                            if (!Program.FilterDataSet.Contracts[i].EmailAuto) {
                                 Program.WriteToFile("Automatic email is not enabled for this contract, skip this contract.");
                                 Program.iTotalSECNotAuto++;
                                 continue;
@@ -409,7 +409,7 @@ namespace BrireVia {
 
                         // Only rows with an address are checked. Rows without one are just logged
                         // later by the formatters.
-                        DataRow[] foundMeters = Program.FilterDataSet.Details.Select(string.Format("Email IS Not Null"));
+                        DataRow[] foundMeters = Program.FilterDataSet.Details.Select("Email IS Not Null");
 
                         foreach (DataRow drMeters in foundMeters) {
 
@@ -728,7 +728,7 @@ namespace BrireVia {
 
                 i = 0;
                 // Rows without any address are only logged and never e-mailed.
-                DataRow[] noEmailRows = Program.FilterDataSet.Details.Select(string.Format("Email IS Null"));
+                DataRow[] noEmailRows = Program.FilterDataSet.Details.Select("Email IS Null");
                 foreach (DataRow dr in noEmailRows) {
                     Program.WriteToFile(string.Format("No email address for this meter: {0} ({1})", noEmailRows[i].Field<string>("SN"), noEmailRows[i].Field<string>("MeterName")));
                     i += 1;
@@ -757,10 +757,8 @@ namespace BrireVia {
                 bool bHasData = false;
                 string strEmailUse = "";
                 string strTemp = "";
-                int iSEID = 0;
                 int i;
                 string custVal;
-                int lCurSEID = 0;
 
 
                 i = 0;
@@ -784,7 +782,6 @@ namespace BrireVia {
 
                     if (strEmailUse == "") {
 
-                        lCurSEID = foundRows[i].Field<int>("SEID");
                         strEmailUse = foundRows[i].Field<string>("Email");
 
                         strTemp += string.Format("<tr>{0}{1}{12}{0}{2}{12}{0}{3}{12}{0}{4} {5}{12}{0}{6}{12}{0}{7}{12}{0}{8}{12}{0}{9}{12}{0}{10}{12}{0}{11}{12}</tr>", 
@@ -807,7 +804,6 @@ namespace BrireVia {
                             strEmailUse = foundRows[i].Field<string>("Email");
                         }
 
-                        iSEID = foundRows[i].Field<int>("SEID");
                         
                         strTemp += string.Format("<tr>{0}{1}{12}{0}{2}{12}{0}{3}{12}{0}{4} {5}{12}{0}{6}{12}{0}{7}{12}{0}{8}{12}{0}{9}{12}{0}{10}{12}{0}{11}{12}</tr>",
                             "<td>", custVal, foundRows[i].Field<string>("UnitID"),
@@ -832,7 +828,7 @@ namespace BrireVia {
 
 
                 i = 0;
-                DataRow[] noEmailRows = Program.FilterDataSet.Details.Select(string.Format("Email IS Null"));
+                DataRow[] noEmailRows = Program.FilterDataSet.Details.Select("Email IS Null");
                 foreach (DataRow dr in noEmailRows) {
                     Program.WriteToFile(string.Format("No email address for this meter: {0} ({1})", noEmailRows[i].Field<string>("SN"), noEmailRows[i].Field<string>("MeterName")));
                     i += 1;

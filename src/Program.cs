@@ -55,7 +55,7 @@ namespace BrireVia
                 // Any argument switches the run to index mode. Only the text before the first '|'
                 // is read, and it must parse as a date or startup throws.
                 string[] args2 = args[0].Split('|');
-                dAgingDate = Convert.ToDateTime(args2[0].ToString());
+                dAgingDate = Convert.ToDateTime(args2[0]);
                 iEmailingType = 1; //using index
             }
             else
