@@ -7,10 +7,10 @@ using Xunit;
 
 namespace BrireVia.Tests
 {
-    /// <summary>One test a job (the job numbers of the plan).</summary>
+    /// <summary>One test for each job of the program.</summary>
     public class JobTests : RunTestBase
     {
-        // 1. The built program stops at the licence check: no Customer Portal bit in the database.
+        // The built program stops at the licence check: no Customer Portal bit in the database.
         [Fact]
         public void Start_WithoutCustomerPortal_LogsRefusalAndExitsZero()
         {
@@ -36,7 +36,7 @@ namespace BrireVia.Tests
             Assert.Empty(Mails());
         }
 
-        // 2. An index run takes its contracts from MeterDueEmail.index and skips the auto-email check.
+        // An index run takes its contracts from MeterDueEmail.index and skips the auto-email check.
         [Fact]
         public void IndexRun_LoadsIndexFile_AndSendsWithoutAutoEmailCheck()
         {
@@ -57,7 +57,7 @@ namespace BrireVia.Tests
             Assert.Equal("Emailed on " + Today.ToShortDateString(), EmailStatus(1));
         }
 
-        // 3. to 6., 8. and 10.: selection, preferences, processing, the plain-text e-mail over SMTP.
+        // Selection, preferences, processing, the plain-text e-mail over SMTP and the summary counts.
         [Fact]
         public void AutomatedRun_OverSmtp_SendsPlainTextAndStampsContract()
         {
@@ -79,7 +79,7 @@ namespace BrireVia.Tests
                 Program.iTotalSECExpired, Program.iTotalSECNotAuto, Program.iTotalSECFrequency, Program.iTotalMeterOutCallBufer });
         }
 
-        // 7. The HTML templates: customer ID (template 2) or company name (others) in the first cell.
+        // The HTML templates: customer ID (template 2) or company name (others) in the first cell.
         [Theory]
         [InlineData(2, "C100")]
         [InlineData(3, "Acme Printing")]
@@ -96,7 +96,7 @@ namespace BrireVia.Tests
             Assert.Equal("Emailed on " + Today.ToShortDateString(), EmailStatus(1));
         }
 
-        // 9. Any e-mail application other than 3 posts the JSON to the relay.
+        // Any e-mail application other than 3 posts the JSON to the relay.
         [Fact]
         public void RelayRun_DeliversThroughRelay()
         {
