@@ -21,7 +21,7 @@ namespace BrireVia {
             string sXMLDBPath;
             string sXMLServerName;
             string sXMLDatabaseName;
-            string sPassword;
+            string sCredentials;
 
             XmlDocument xdoc = new XmlDocument();
             xdoc.Load(string.Format(@"{0}\msclient.xml", sInstallPath));
@@ -32,11 +32,11 @@ namespace BrireVia {
             sXMLServerName = nodelist[0].ChildNodes.Item(1).InnerText.Trim();
             sXMLDBPath = nodelist[0].ChildNodes.Item(2).InnerText.Trim();
 
-            sPassword =  Program.getLoginCredentials(string.Format(@"{0}\ms.xml", Path.GetDirectoryName(sXMLDBPath)));
+            sCredentials =  Program.getLoginCredentials(string.Format(@"{0}\ms.xml", Path.GetDirectoryName(sXMLDBPath)));
 
             // The credential text is added as given, so it must already be in the keyword=value
             // form that the connection string expects.
-            ConnectionString = string.Format("Provider=SQLOLEDB;DRIVER=SQL Server;SERVER={0};Persist Security Info=True;DATABASE={1};{2}", sXMLServerName, sXMLDatabaseName, sPassword);
+            ConnectionString = string.Format("Provider=SQLOLEDB;DRIVER=SQL Server;SERVER={0};Persist Security Info=True;DATABASE={1};{2}", sXMLServerName, sXMLDatabaseName, sCredentials);
         }
 
         /// <summary>
