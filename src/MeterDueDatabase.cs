@@ -804,7 +804,6 @@ namespace BrireVia {
                             strEmailUse = foundRows[i].Field<string>("Email");
                         }
 
-                        
                         strTemp += string.Format("<tr>{0}{1}{12}{0}{2}{12}{0}{3}{12}{0}{4} {5}{12}{0}{6}{12}{0}{7}{12}{0}{8}{12}{0}{9}{12}{0}{10}{12}{0}{11}{12}</tr>",
                             "<td>", custVal, foundRows[i].Field<string>("UnitID"),
                             foundRows[i].Field<string>("SN"), foundRows[i].Field<string>("ModelClass"), foundRows[i].Field<string>("ModelNumber"),
